@@ -205,7 +205,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             foreach (String pair in sPairs)
             {
                 string strparam = pair.ToString();
-                string[] sKeyValue = strparam.Split(new char[] { '=' });
+                string[] sKeyValue = strparam.Split(new char[] { '=' }, 2);
 
                 d.Add(sKeyValue[0].ToUpper(), sKeyValue[1]);
             }
@@ -484,7 +484,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             if(!string.IsNullOrWhiteSpace(strPan))
             encStrPan = FT.GenericBL.GenericMethods.EncryptTDES(strPan, FT.GenericBL.ConfigManager.WAVE_API_KEY);
 
-            strXmlDoc = "<Response><Code>" + nLoginStatusCode + "</Code><GroupId>" + strGroupId + "</GroupId>";
+            strXmlDoc = "<Response><Code>" + nLoginStatusCode + "</Code><GroupId>" + strGroupID + "</GroupId>";
             strXmlDoc = strXmlDoc + "<Message>" + strLoginStatusMessage + "</Message>";
             strXmlDoc = strXmlDoc + "<SessionId>" + strSessionId + "</SessionId>";
             strXmlDoc = strXmlDoc + "<EnUserId>" + enUserId + "</EnUserId>";
