@@ -17,7 +17,7 @@ namespace FT
             WriteLog(strPage, strMethod, strMessage, "Security");
         }
 
-        // Appends a timestamped line to App_Data/logs/<logName>_<yyyyMMdd>.log under the application (App_Data is never served).
+        // Appends a timestamped line to App_Data/logs/<logName>_<yyyyMMdd>.log under the application (the host refuses to serve App_Data).
         public static void WriteLog(string strPage, string strMethod, string strMessage, string strLogName)
         {
             string strFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "logs");
