@@ -28,14 +28,14 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
     protected System.Web.UI.HtmlControls.HtmlHead Head2;
     protected System.Web.UI.HtmlControls.HtmlInputHidden UserId;
     protected System.Web.UI.HtmlControls.HtmlInputHidden Password;
-    private static string strProduct = string.Empty; int intProductId = 0; string strToken = "";
+    private string strProduct = string.Empty; int intProductId = 0; string strToken = "";
     protected void Page_Load(object sender, EventArgs e)
     {
         string Password = ""; string strManagerIPnew = "";
         Dictionary<string, string> d = new Dictionary<string, string>();
         bool bParam = false; string DecompressData = string.Empty;
         NameValueCollection nvc = new NameValueCollection();
-        FT.GenericBL.ErrorLog.WriteLog("AuthenticateDiet.aspx", "PageLoad:", "QueryString: " + System.Convert.ToString(this.Request.QueryString));
+        FT.GenericBL.ErrorLog.WriteLog("AuthenticateDiet.aspx", "PageLoad:", "QueryString: " + string.Join("|", this.Request.QueryString.AllKeys));
         if (Request.QueryString["enct"] != null)
         {
             string strMode = Convert.ToString(Request.QueryString["Mode"]);
@@ -322,7 +322,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                     sSql = "Exec stp_ViewOdinManagerSettings '" + strManagerIP.Trim().Replace("'", "''") + "'";
                     FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "Query - " + sSql);
                     GenericDBManipulation.DataFetcher objDataFetcher = new GenericDBManipulation.DataFetcher(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING);
-                    FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "WebAdmin Connection - " + FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING);
+                    FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "WebAdmin Connection - " + new SqlConnectionStringBuilder(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING) { Password = "****" }.ConnectionString);
                     DataTable dtManagerCheck = new DataTable();
                     dtManagerCheck = objDataFetcher.ExecuteTable(sSql, ref iRetStatus, ref sRetMessage, 0);
                     //	Store the result returned by the stored procedure
@@ -422,7 +422,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
 
             SqlConnection objConNetNet = new SqlConnection(FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).OCProfileDBConString.ToString());
             objConNetNet.Open();
-            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "OdinConnect Connection - " + FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).OCProfileDBConString.ToString());
+            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "OdinConnect Connection - " + new SqlConnectionStringBuilder(FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).OCProfileDBConString.ToString()) { Password = "****" }.ConnectionString);
             sSql = "Exec stp_ODINXPlazaInsert @UserId, @SessionId, ''";
             FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "SessionId Query - " + sSql);
             SqlCommand objCmd2 = new SqlCommand(sSql, objConNetNet);
@@ -484,7 +484,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             if(!string.IsNullOrWhiteSpace(strPan))
             encStrPan = FT.GenericBL.GenericMethods.EncryptTDES(strPan, FT.GenericBL.ConfigManager.WAVE_API_KEY);
 
-            strXmlDoc = "<Response><Code>" + nLoginStatusCode + "</Code><GroupId>" + strGroupID + "</GroupId>";
+            strXmlDoc = "<Response><Code>" + nLoginStatusCode + "</Code><GroupId>" + System.Security.SecurityElement.Escape(strGroupID) + "</GroupId>";
             strXmlDoc = strXmlDoc + "<Message>" + strLoginStatusMessage + "</Message>";
             strXmlDoc = strXmlDoc + "<SessionId>" + strSessionId + "</SessionId>";
             strXmlDoc = strXmlDoc + "<EnUserId>" + enUserId + "</EnUserId>";
@@ -699,7 +699,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                     sSql = "Exec stp_ViewOdinManagerSettings '" + strManagerIP.Trim().Replace("'", "''") + "'";
                     FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "Query - " + sSql);
                     GenericDBManipulation.DataFetcher objDataFetcher = new GenericDBManipulation.DataFetcher(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING);
-                    FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "WebAdmin Connection - " + FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING);
+                    FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "WebAdmin Connection - " + new SqlConnectionStringBuilder(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING) { Password = "****" }.ConnectionString);
                     DataTable dtManagerCheck = new DataTable();
                     dtManagerCheck = objDataFetcher.ExecuteTable(sSql, ref iRetStatus, ref sRetMessage, 0);
 

@@ -53,16 +53,22 @@ public class AuthenticateDietTests
     [Fact]
     public void EmptyIdOrPasswordIsRefused()
     {
-        XElement response = Call("UserId=C1001" + Manager);
+        XElement response = Call("UserId=C1001&GroupID=R%26D" + Manager);
         Assert.Equal("10001", (string)response.Element("Code"));
+        Assert.Equal("R&D", (string)response.Element("GroupId"));
         Assert.Equal(" Empty Client ID or Password", (string)response.Element("Message"));
     }
 
     [Fact]
     public void PasswordLoginOpensSessionsInWebAdminAndOCProfile()
     {
+        string logs = Path.Combine(Root, "src", "App_Data", "logs");
+        var logLengths = Directory.GetFiles(logs).ToDictionary(f => f, f => new FileInfo(f).Length);
         XElement response = Call("UserId=C1001&Password=UGFzc0AxMjM%3D&GroupID=101&Product=DIET" + Manager);
         AssertLogon(response, "C1001");
+        string logged = string.Concat(Directory.GetFiles(logs).Select(f => File.ReadAllText(f).Substring(logLengths.TryGetValue(f, out long n) ? (int)n : 0)));
+        foreach (string secret in new[] { "UGFzc0AxMjM", "WebAdmin#1", "OCProfile#1" })
+            Assert.DoesNotContain(secret, logged);
         Assert.Equal("Y", Open(response, "ThreeInOneAccount"));
         Assert.Equal("Y", Open(response, "DPAutoHold"));
         Assert.Equal("c1001@example.com", Open(response, "Email"));
