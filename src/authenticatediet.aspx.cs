@@ -33,7 +33,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
     {
         string Password = ""; string strManagerIPnew = "";
         Dictionary<string, string> d = new Dictionary<string, string>();
-        bool bParam = false; string DecompressData = string.Empty;
+        bool bParam = false; string DecodedData = string.Empty;
         NameValueCollection nvc = new NameValueCollection();
         FT.GenericBL.ErrorLog.WriteLog("AuthenticateDiet.aspx", "PageLoad:", "QueryString: " + string.Join("|", this.Request.QueryString.AllKeys));
         if (Request.QueryString["enct"] != null)
@@ -54,10 +54,10 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                 }
                 if (bytes != null)
                 {
-                    DecompressData = System.Text.Encoding.ASCII.GetString(bytes);
+                    DecodedData = System.Text.Encoding.ASCII.GetString(bytes);
                 }
 
-                nvc = HttpUtility.ParseQueryString(DecompressData);
+                nvc = HttpUtility.ParseQueryString(DecodedData);
             }
             else if (strMode == "2")
             {
@@ -548,7 +548,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
 
     private string WASetSessionID(string suserid, string sgroupid)
     {
-        string strExpiryStatus = string.Empty;
+        string strInsertedSessionId = string.Empty;
         try
         {
             string sSql = ""; string strRetSessionId = "";
@@ -572,7 +572,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             if (objConNetNet.State != ConnectionState.Closed) { objConNetNet.Close(); objConNetNet.Dispose(); }
 
             strSessionId = strRetSessionId;
-            strExpiryStatus = strRetSessionId;
+            strInsertedSessionId = strRetSessionId;
 
             FT.iNetNet.CommonMethods.UpdateRefeshSession(strUser);
         }
@@ -580,7 +580,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
         {
             FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "WASetSessionID", ex.ToString().Trim());
         }
-        return strExpiryStatus;
+        return strInsertedSessionId;
     }
 
     private string ODINGetGroupId(string suserid, string sgroupcode, string strConnection)
@@ -622,20 +622,20 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
     public string FetchUserThreeInOneCheck(string sUserID, string sGroupId)
     {
         Database DB = DatabaseFactory.CreateDatabase(FT.GenericBL.GenericConfigManager.WEBADMIN_CONN_STRING, true);
-        string strUserID = string.Empty;
+        string strThreeInOneAccount = string.Empty;
         try
         {
             DataSet dsMT = DB.ExecuteDataSet("stp_WACheckUserThreeInOneAccount", sUserID, sGroupId);
             if (dsMT != null && dsMT.Tables.Count > 0 && dsMT.Tables[0] != null && dsMT.Tables[0].Rows.Count > 0)
             {
-                strUserID = dsMT.Tables[0].Rows[0]["3 in 1 Account"].ToString().Trim();
+                strThreeInOneAccount = dsMT.Tables[0].Rows[0]["3 in 1 Account"].ToString().Trim();
             }
         }
         catch (Exception ex)
         {
             FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "FetchUserThreeInOneCheck", ex.ToString().Trim());
         }
-        return strUserID;
+        return strThreeInOneAccount;
     }
     #endregion
 
@@ -651,7 +651,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             request.Method = "POST";
             request.Timeout = FT.GenericBL.GenericConfigManager.OCRESTCALL_TIMEOUTVALUE;
 
-            JObject joe = JObject.FromObject(new
+            JObject joRequest = JObject.FromObject(new
             {
                 SessionId = strUserId,
                 Password = "",
@@ -660,10 +660,10 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                 ProductId = intProductId.ToString(),
                 Segment = ""
             });
-            JObject joeLog = (JObject)joe.DeepClone();
-            joeLog["Token"] = "****";
-            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "CheckLoginDetails", "Url:" + FT.GenericBL.ConfigManager.BELNOLIA_TPSSO_SSO_URL + "verifyTokenRequest Details - " + joeLog);
-            string strData = JsonConvert.SerializeObject(joe);
+            JObject joRequestLog = (JObject)joRequest.DeepClone();
+            joRequestLog["Token"] = "****";
+            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "CheckLoginDetails", "Url:" + FT.GenericBL.ConfigManager.BELNOLIA_TPSSO_SSO_URL + "verifyTokenRequest Details - " + joRequestLog);
+            string strData = JsonConvert.SerializeObject(joRequest);
             if (!string.IsNullOrEmpty(strData))
             {
                 request.ContentLength = strData.Length;
@@ -691,10 +691,10 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             {
                 strResult = streamread.ReadToEnd();
             }
-            dynamic odyObjects = JsonConvert.DeserializeObject(strResult);
-            if (odyObjects != null)
+            dynamic objTokenResponse = JsonConvert.DeserializeObject(strResult);
+            if (objTokenResponse != null)
             {
-                if (odyObjects.ResponseStatus == true && odyObjects.ResponseCode == 10000)
+                if (objTokenResponse.ResponseStatus == true && objTokenResponse.ResponseCode == 10000)
                 {
                     sSql = "Exec stp_ViewOdinManagerSettings '" + strManagerIP.Trim().Replace("'", "''") + "'";
                     FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "Query - " + sSql);
@@ -752,7 +752,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                 }
                 else
                 {
-                    strUserResult = "<Response><Message>" + odyObjects.ResponseMessage.ToString().Trim() + "</Message></Response>";
+                    strUserResult = "<Response><Message>" + objTokenResponse.ResponseMessage.ToString().Trim() + "</Message></Response>";
                 }
             }
             else
