@@ -204,8 +204,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
 
             foreach (String pair in sPairs)
             {
-                string strparam = pair.ToString();
-                string[] sKeyValue = strparam.Split(new char[] { '=' }, 2);
+                string[] sKeyValue = pair.Split(new char[] { '=' }, 2);
 
                 d.Add(sKeyValue[0].ToUpper(), sKeyValue[1]);
             }
@@ -253,8 +252,6 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
 
         if (!IsPostBack)
         {
-            NameValueCollection nvc1 = new NameValueCollection();
-            nvc1 = Request.Form;
             CheckLoginDetails(strUserId, Password, strManagerIPnew, bParam, strGroupID, intProductId, strToken);
         }
         Response.Write(XMLGenerator());
@@ -308,8 +305,6 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                 }
             }
             //  Store the decrypted password
-            string strExpiryInfo = "";
-            //  Store the Expiry Information
             if (strToken != "")
             {
                 TokenwiseCheckLoginDetails(strUser, strManagerIP, strGroupId, intProductId, strToken);
@@ -366,10 +361,8 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                         strUserResult = strUserResult + "<DPAutoHoldMode>" + strDPAutoHoldMode + "</DPAutoHoldMode>";
                         strUserResult += "</Response>";
                         FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "Valid Password");
-                        int intRetStatusCode = 10000;
-                        string strRetMessage = "Logon success";
-                        nLoginStatusCode = intRetStatusCode;
-                        strLoginStatusMessage = strRetMessage;
+                        nLoginStatusCode = 10000;
+                        strLoginStatusMessage = "Logon success";
                         if (string.IsNullOrEmpty(strGroupId))
                         {
                             strGroupId = GetAtrribute(strUserResult, "GroupCode");
@@ -418,11 +411,10 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
             string sSql = "";
             
             string strUser = suserid.Trim();
-            DataTable objDt = new DataTable();
 
-            SqlConnection objConNetNet = new SqlConnection(FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).OCProfileDBConString.ToString());
+            SqlConnection objConNetNet = new SqlConnection(FT.iNetNet.CommonMethods.SetUserInfo(strUser).OCProfileDBConString);
             objConNetNet.Open();
-            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "OdinConnect Connection - " + new SqlConnectionStringBuilder(FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).OCProfileDBConString.ToString()) { Password = "****" }.ConnectionString);
+            FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "OdinConnect Connection - " + new SqlConnectionStringBuilder(FT.iNetNet.CommonMethods.SetUserInfo(strUser).OCProfileDBConString) { Password = "****" }.ConnectionString);
             sSql = "Exec stp_ODINXPlazaInsert @UserId, @SessionId, ''";
             FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "Page_Load", "SessionId Query - " + sSql);
             SqlCommand objCmd2 = new SqlCommand(sSql, objConNetNet);
@@ -562,7 +554,7 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
                     strRetSessionId = ssoData.SSOTokenId;
             }
 
-            SqlConnection objConNetNet = new SqlConnection(FT.iNetNet.CommonMethods.SetUserInfo(strUser.ToString()).WEBADMINConString.ToString()); objConNetNet.Open();
+            SqlConnection objConNetNet = new SqlConnection(FT.iNetNet.CommonMethods.SetUserInfo(strUser).WEBADMINConString); objConNetNet.Open();
             sSql = "Exec stp_WAInsertDietSession @UserId, @SessionId, @GroupId," + intProductId + "";
             SqlCommand objCmd2 = new SqlCommand(sSql, objConNetNet);
             objCmd2.Parameters.AddWithValue("@UserId", strUser.Trim());
@@ -737,10 +729,8 @@ public class AuthenticateDiet :FT.BasePageUI,System.Web.SessionState.IRequiresSe
 
                     FT.LogWriter.WriteLog("AuthenticateDiet.aspx", "TokenwiseCheckLoginDetails", "Valid Password");
 
-                    int intRetStatusCode = 10000;
-                    string strRetMessage = "Logon success";
-                    nLoginStatusCode = intRetStatusCode;
-                    strLoginStatusMessage = strRetMessage;
+                    nLoginStatusCode = 10000;
+                    strLoginStatusMessage = "Logon success";
                     if (string.IsNullOrEmpty(strGroupId))
                     {
                         strGroupId = GetAtrribute(strUserResult, "GroupCode");
