@@ -66,7 +66,12 @@ public class AuthenticateDietTests
         var logLengths = Directory.GetFiles(logs).ToDictionary(f => f, f => new FileInfo(f).Length);
         XElement response = Call("UserId=C1001&Password=UGFzc0AxMjM%3D&GroupID=101&Product=DIET" + Manager);
         AssertLogon(response, "C1001");
-        string logged = string.Concat(Directory.GetFiles(logs).Select(f => File.ReadAllText(f).Substring(logLengths.TryGetValue(f, out long n) ? (int)n : 0)));
+        string logged = string.Concat(Directory.GetFiles(logs).Select(f =>
+        {
+            byte[] bytes = File.ReadAllBytes(f);
+            int start = logLengths.TryGetValue(f, out long n) ? (int)n : 0;
+            return Encoding.UTF8.GetString(bytes, start, bytes.Length - start);
+        }));
         foreach (string secret in new[] { "UGFzc0AxMjM", "WebAdmin#1", "OCProfile#1" })
             Assert.DoesNotContain(secret, logged);
         Assert.Equal("Y", Open(response, "ThreeInOneAccount"));
